@@ -535,7 +535,7 @@ internal sealed class BluetoothManager
             await SubscribeAsync(BleUuids.WifiStatus, OnWifiStatusNotify);
 
             if (!string.IsNullOrEmpty(SettingsStore.AnalyticsUserEmail)
-                && SettingsStore.AnalyticsUserEmail != "admin@vendor.example")
+                && SettingsStore.AnalyticsUserEmail != SettingsStore.AdminFallbackEmail)
             {
                 await WriteStringAsync(BleUuids.UserName, SettingsStore.AnalyticsUserEmail!);
             }

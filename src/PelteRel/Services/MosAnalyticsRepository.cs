@@ -37,7 +37,7 @@ internal sealed class MosAnalyticsRepository : IAnalyticsRepository, IDisposable
         // chairUsageByLegPositionAndChair field in the query. Case-insensitive matching accepts
         // other casings.
         _client = new GraphQLHttpClient(
-            new GraphQLHttpClientOptions { EndPoint = new Uri(Endpoint) },
+            new GraphQLHttpClientOptions { EndPoint = new Uri(Environment.GetEnvironmentVariable("PELTEREL_ANALYTICS_URL") ?? Endpoint) },
             new SystemTextJsonSerializer(serialiserOptions),
             http);
     }

@@ -20,7 +20,7 @@ public sealed partial class TermsView : Microsoft.UI.Xaml.Controls.Page
         var existing = SettingsStore.AnalyticsUserEmail;
         // One specific stored address is never prefilled. The box starts empty instead, so the
         // user has to enter their own address.
-        EmailBox.Text = existing == "admin@zendaren.example" ? string.Empty : existing;
+        EmailBox.Text = existing == SettingsStore.AdminFallbackEmail ? string.Empty : existing;
         DisplayNameBox.Text = SettingsStore.UserDisplayName;
         BuildSections();
     }
