@@ -13,8 +13,8 @@ namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.DeploymentManager
             DeploymentResult deploymentResult = DeploymentManager.Initialize(Options);
             if (deploymentResult.Status != DeploymentStatus.Ok)
             {
-                System.Environment.Exit(deploymentResult.ExtendedError.HResult);
-                System.Environment.FailFast($"WindowsAppRuntime.DeploymentManager.Initialize error 0x{{hr:X}}");
+                global::System.Environment.Exit(deploymentResult.ExtendedError.HResult);
+                global::System.Environment.FailFast($"WindowsAppRuntime.DeploymentManager.Initialize error 0x{{hr:X}}");
             }
         }
 
