@@ -9,7 +9,6 @@ namespace Windows.Devices.Bluetooth
 {
     public enum BluetoothCacheMode
     {
-        Cached,
         Uncached,
     }
 
@@ -59,7 +58,6 @@ namespace Windows.Devices.Bluetooth.Advertisement
 {
     public enum BluetoothLEScanningMode
     {
-        Passive,
         Active,
     }
 
@@ -106,15 +104,11 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     {
         Success,
         Unreachable,
-        ProtocolError,
-        AccessDenied,
     }
 
     public enum GattClientCharacteristicConfigurationDescriptorValue
     {
-        None,
         Notify,
-        Indicate,
     }
 
     public sealed record GattDeviceServicesResult(GattCommunicationStatus Status, IReadOnlyList<GattDeviceService> Services);
@@ -133,6 +127,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         private readonly BluetoothLEDevice _device;
         private readonly SimulatedChair _chair;
         private readonly Guid[] _characteristics;
+        private bool _disposed;
 
         internal GattDeviceService(BluetoothLEDevice device, SimulatedChair chair, Guid uuid, Guid[] characteristics)
         {
@@ -146,8 +141,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
         /// <summary>A characteristic stops hearing notifications once its service or device is disposed.</summary>
         internal bool IsLive => !_disposed && !_device.IsDisposed;
-
-        private bool _disposed;
 
         public Task<GattCharacteristicsResult> GetCharacteristicsAsync(BluetoothCacheMode cacheMode)
         {

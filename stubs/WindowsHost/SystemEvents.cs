@@ -5,7 +5,6 @@ namespace Microsoft.Win32;
 public enum PowerModes
 {
     Resume = 1,
-    StatusChange = 2,
     Suspend = 3,
 }
 
