@@ -63,25 +63,6 @@ public sealed class DispatcherQueue
     private sealed class QueueContext(DispatcherQueue queue) : SynchronizationContext
     {
         public override void Post(SendOrPostCallback d, object? state) => queue.Post(() => d(state));
-
-        public override void Send(SendOrPostCallback d, object? state)
-        {
-            if (_current == queue)
-            {
-                d(state);
-                return;
-            }
-
-            using var done = new ManualResetEventSlim();
-            queue.Post(() =>
-            {
-                try { d(state); }
-                finally { done.Set(); }
-            });
-            done.Wait();
-        }
-
-        public override SynchronizationContext CreateCopy() => this;
     }
 }
 
