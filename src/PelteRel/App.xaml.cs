@@ -25,10 +25,11 @@ public partial class App : Application
     public App()
     {
         this.InitializeComponent();
-        // Every unhandled UI-thread exception is marked handled, so the app keeps running instead
-        // of terminating.
+        // Every unhandled UI-thread exception is written to the debug output and marked handled, so
+        // the app keeps running instead of terminating.
         this.UnhandledException += (_, e) =>
         {
+            System.Diagnostics.Debug.WriteLine($"Unhandled UI exception: {e.Exception}");
             e.Handled = true;
         };
     }
@@ -83,8 +84,10 @@ public partial class App : Application
                 }
                 var iconHandle = target.GetHicon();
                 var iconObject = System.Drawing.Icon.FromHandle(iconHandle);
-                // Only the clone leaves this method; both bitmaps are disposed on return.
+                // Only the clone leaves this method, holding its own copy of the icon; both bitmaps
+                // are disposed on return, and the handle GetHicon made is destroyed here.
                 var clone = (System.Drawing.Icon)iconObject.Clone();
+                DestroyIcon(iconHandle);
                 return clone;
             }
         }
@@ -121,8 +124,14 @@ public partial class App : Application
 
         var hBitmap = bmp.GetHicon();
         var original = System.Drawing.Icon.FromHandle(hBitmap);
-        return (System.Drawing.Icon)original.Clone();
+        var clone = (System.Drawing.Icon)original.Clone();
+        DestroyIcon(hBitmap);
+        return clone;
     }
+
+    // Icon.FromHandle does not take ownership of a GetHicon handle, so it is destroyed explicitly.
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool DestroyIcon(nint hIcon);
 
     private void ToggleWindow()
     {

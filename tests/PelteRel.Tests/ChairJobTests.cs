@@ -161,10 +161,13 @@ public sealed class ChairJobTests : ChairTest
         Assert.Contains(new OtaState.Success(), states);
         Assert.Equal(ChairConnectionState.Ready, Ble.State);
 
+        Assert.True(await Ui.CallAsync(() => Ble.SetAutoModeAsync(true)));
         await Ui.CallAsync(async () => { await Ble.StartOtaUpdateAsync(Zip(("readme.txt", [1]))); return true; });
         var error = Assert.IsType<OtaState.Error>(Ble.OtaState);
         Assert.Contains("FlamingoB1.bin", error.Message);
         Assert.Contains("Flamingo-Firmware.bin", error.Message);
+        // The link stayed up through the failed update, so the countdown it paused runs again.
+        await Until(() => Ble.CountdownSeconds > 0, "the countdown resumed");
         await Ui.Do(() => Ble.ResetOtaState());
     }
 

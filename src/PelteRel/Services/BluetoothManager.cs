@@ -440,6 +440,9 @@ internal sealed class BluetoothManager
         if (!success)
         {
             // Don't restart scanning on failure — the user can manually press scan if they want to retry.
+            // A device opened by the failed attempt is released, so its later disconnect cannot
+            // start a reconnect.
+            CleanupBleResources();
             State = ChairConnectionState.Disconnected;
             return false;
         }
@@ -983,7 +986,9 @@ internal sealed class BluetoothManager
             if (ok) return;   // ConnectInternalAsync owns the final state (Ready or WifiSetup)
         }
 
-        // The address stays stored, so a later scan can still auto-connect.
+        // The address stays stored, so a later scan can still auto-connect. The last attempt's
+        // device is released, so its later disconnect cannot start another round.
+        CleanupBleResources();
         State = ChairConnectionState.Disconnected;
     }
 
@@ -1389,7 +1394,8 @@ internal sealed class BluetoothManager
             return;
         }
         _isOtaActive = true;
-        // These are stopped so no periodic GATT reads run during the firmware transfer.
+        // These are stopped so no periodic GATT reads run during the firmware transfer; the
+        // finally below restarts them if the link is still up when the update ends.
         StopHeartbeat();
         StopCountdownPolling();
 
@@ -1475,9 +1481,15 @@ internal sealed class BluetoothManager
         }
         finally
         {
-            // This runs on every exit, including the early returns above.
+            // This runs on every exit, including the early returns above. When the update failed
+            // with the link still up, the polling stopped for the transfer starts again.
             _isOtaActive = false;
             _otaEsp32Pending = null;
+            if (IsBleConnectedState(State))
+            {
+                StartHeartbeat();
+                if (LastAutoModeRaw == 1) StartCountdownPolling();
+            }
         }
     }
 
