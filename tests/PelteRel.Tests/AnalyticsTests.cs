@@ -5,7 +5,7 @@ using Xunit;
 
 namespace PelteRel.Tests;
 
-/// <summary>J11 through AnalyticsService.Instance, as AnalyticsTab drives it, against the server stand-in.</summary>
+/// <summary>Analytics through AnalyticsService.Instance, as AnalyticsTab drives it, against the server stand-in.</summary>
 public sealed class AnalyticsTests : ChairTest
 {
     private static AnalyticsService Analytics => AnalyticsService.Instance;
@@ -23,7 +23,7 @@ public sealed class AnalyticsTests : ChairTest
     }
 
     [Fact]
-    public async Task J11_usage_for_the_range_with_live_moves_and_yesterday()
+    public async Task Usage_for_the_range_with_live_moves_and_yesterday()
     {
         using var server = Serve(
             Event("SN-A1", "Up", "Up", Today, 60),

@@ -11,7 +11,7 @@ namespace PelteRel.Tests;
 public sealed class ChairJobTests : ChairTest
 {
     [Fact]
-    public async Task J3_scan_lists_each_chair_once_and_reconnects_to_the_saved_one_by_itself()
+    public async Task Scan_lists_each_chair_once_and_reconnects_to_the_saved_one_by_itself()
     {
         var saved = await ConnectedChair("SN-SAVED");
         // The user then picks a chair that is out of reach: that connect fails, the saved one stays saved.
@@ -31,17 +31,17 @@ public sealed class ChairJobTests : ChairTest
     }
 
     [Fact]
-    public async Task J4_connect_reads_the_chair_writes_the_user_and_gates_on_wifi()
+    public async Task Connect_reads_the_chair_writes_the_user_and_gates_on_wifi()
     {
         SettingsStore.AnalyticsUserEmail = "sam@example.com";
-        var chair = NewChair("SN-J4");
+        var chair = NewChair("SN-CONNECT");
         chair[BleUuids.FirmwareRevision] = "1.2"u8.ToArray();
         chair[BleUuids.SoftwareRevision] = "3.4"u8.ToArray();
         chair[BleUuids.WifiSSID] = "Home"u8.ToArray();
         Assert.True(await Ui.CallAsync(() => Ble.ConnectAsync(chair.Address)));
 
         Assert.Equal(ChairConnectionState.Ready, Ble.State);
-        Assert.Equal(new ChairInfo("SN-J4", "1.2", "3.4"), Ble.ConnectedChair);
+        Assert.Equal(new ChairInfo("SN-CONNECT", "1.2", "3.4"), Ble.ConnectedChair);
         Assert.Equal(new ChairStateValue(false, false, 0), Ble.LastChairState);
         Assert.Equal("Home", Ble.ConfiguredWifiSSID);
         Assert.Equal(chair.Address, SettingsStore.LastChairAddress);
@@ -50,7 +50,7 @@ public sealed class ChairJobTests : ChairTest
 
         // The admin fallback address is kept off the chair; a chair without Wi-Fi opens mandatory setup.
         SettingsStore.AnalyticsUserEmail = SettingsStore.AdminFallbackEmail;
-        var offline = NewChair("SN-J4-OFFLINE", wifiStatus: 1);
+        var offline = NewChair("SN-OFFLINE", wifiStatus: 1);
         Assert.True(await Ui.CallAsync(() => Ble.ConnectAsync(offline.Address)));
         Assert.Equal(ChairConnectionState.WifiSetup, Ble.State);
         Assert.True(Ble.IsWifiSetupMandatory);
@@ -59,9 +59,9 @@ public sealed class ChairJobTests : ChairTest
     }
 
     [Fact]
-    public async Task J5_wifi_setup_lists_networks_and_applies_the_password()
+    public async Task Wifi_setup_lists_networks_and_applies_the_password()
     {
-        var chair = NewChair("SN-J5", wifiStatus: 1);
+        var chair = NewChair("SN-WIFI", wifiStatus: 1);
         chair.AddNetwork("Home", "secret");
         chair.AddNetwork("Office", "work");
         Assert.True(await Ui.CallAsync(() => Ble.ConnectAsync(chair.Address)));
@@ -88,9 +88,9 @@ public sealed class ChairJobTests : ChairTest
     }
 
     [Fact]
-    public async Task J6_controls_move_the_legs_and_run_auto_mode()
+    public async Task Controls_move_the_legs_and_run_auto_mode()
     {
-        var chair = await ConnectedChair("SN-J6");
+        var chair = await ConnectedChair("SN-CONTROLS");
 
         Assert.True(await Ui.CallAsync(() => Ble.ToggleLeftLegAsync()));
         await Until(() => Ble.LastChairState?.LeftLegUp == true, "left leg up, as the chair reports");
@@ -113,9 +113,9 @@ public sealed class ChairJobTests : ChairTest
     }
 
     [Fact]
-    public async Task J7_motor_strength_is_clamped_and_lifetime_moves_average_the_odometers()
+    public async Task Motor_strength_is_clamped_and_lifetime_moves_average_the_odometers()
     {
-        var chair = NewChair("SN-J7");
+        var chair = NewChair("SN-SETTINGS");
         chair[BleUuids.LeftOdometer] = BitConverter.GetBytes(101u);
         chair[BleUuids.RightOdometer] = BitConverter.GetBytes(100u);
         Assert.True(await Ui.CallAsync(() => Ble.ConnectAsync(chair.Address)));
@@ -129,9 +129,9 @@ public sealed class ChairJobTests : ChairTest
     }
 
     [Fact]
-    public async Task J8_a_sleeping_chair_is_woken_with_auto_mode_left_off()
+    public async Task A_sleeping_chair_is_woken_with_auto_mode_left_off()
     {
-        var chair = await ConnectedChair("SN-J8");
+        var chair = await ConnectedChair("SN-SLEEP");
 
         chair.PutToSleep();
         await Until(() => Ble.ChairIsAsleep, "asleep");
@@ -143,9 +143,9 @@ public sealed class ChairJobTests : ChairTest
     }
 
     [Fact]
-    public async Task J9_firmware_zip_is_sent_stm32_then_esp32_and_the_chair_reconnects()
+    public async Task Firmware_zip_is_sent_stm32_then_esp32_and_the_chair_reconnects()
     {
-        var chair = await ConnectedChair("SN-J9");
+        var chair = await ConnectedChair("SN-FIRMWARE");
         var stm32 = Enumerable.Range(0, 1000).Select(i => (byte)(i * 7)).ToArray();
         var esp32 = Enumerable.Range(0, 601).Select(i => (byte)(i * 13)).ToArray();
         var zip = Zip(("release/FlamingoB1.bin", stm32), ("Flamingo-Firmware.bin", esp32));
@@ -172,9 +172,9 @@ public sealed class ChairJobTests : ChairTest
     }
 
     [Fact]
-    public async Task J10_a_dropped_link_reconnects_and_disconnect_forgets_the_chair()
+    public async Task A_dropped_link_reconnects_and_disconnect_forgets_the_chair()
     {
-        var chair = await ConnectedChair("SN-J10");
+        var chair = await ConnectedChair("SN-DROP");
 
         chair.IsOn = false;
         await Until(() => Ble.State == ChairConnectionState.Connecting, "reconnecting");
@@ -188,9 +188,9 @@ public sealed class ChairJobTests : ChairTest
     }
 
     [Fact]
-    public async Task J10_resume_and_wifi_outage_keep_the_link()
+    public async Task Resume_and_wifi_outage_keep_the_link()
     {
-        var chair = await ConnectedChair("SN-J10-POWER");
+        var chair = await ConnectedChair("SN-POWER");
         var states = new List<ChairConnectionState>();
         await Ui.Do(() => Ble.StateChanged += (_, _) => states.Add(Ble.State));
 

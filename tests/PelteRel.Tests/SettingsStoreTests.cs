@@ -6,7 +6,7 @@ namespace PelteRel.Tests;
 public sealed class SettingsStoreTests
 {
     [Fact]
-    public void J2_accepting_the_terms_stores_the_user_and_the_terms_version()
+    public void Accepting_the_terms_stores_the_user_and_the_terms_version()
     {
         SettingsStore.AcceptedTermsVersion = string.Empty;
         Assert.False(SettingsStore.HasAcceptedCurrentTerms);
