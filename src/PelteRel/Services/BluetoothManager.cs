@@ -540,7 +540,7 @@ internal sealed class BluetoothManager
             if (!string.IsNullOrEmpty(SettingsStore.AnalyticsUserEmail)
                 && SettingsStore.AnalyticsUserEmail != SettingsStore.AdminFallbackEmail)
             {
-                await WriteStringAsync(BleUuids.UserName, SettingsStore.AnalyticsUserEmail!);
+                await WriteStringAsync(BleUuids.UserName, SettingsStore.AnalyticsUserEmail);
             }
 
             await WriteStringAsync(BleUuids.TzInfo, GetLocalIanaTimeZone());
@@ -1608,7 +1608,7 @@ internal sealed class BluetoothManager
         while (DateTime.UtcNow < deadline)
         {
             if (_otaStm32FlashComplete) return true;
-            await Task.Delay(OtaChunkSize);   // ~250 ms
+            await Task.Delay(TimeSpan.FromMilliseconds(250));
         }
         return false;
     }

@@ -96,7 +96,7 @@ public sealed partial class SettingsTab : UserControl
         // The SSID only shows once the chair is associated with it (the status code says
         // so) — not merely because credentials exist.
         WifiNetworkLine.Text = statusIsConnected && !string.IsNullOrEmpty(manager.ConfiguredWifiSSID)
-            ? manager.ConfiguredWifiSSID!
+            ? manager.ConfiguredWifiSSID
             : "—";
 
         var sw = manager.ConnectedChair?.SoftwareRevision ?? string.Empty;
