@@ -108,7 +108,7 @@ public sealed partial class TermsView : Microsoft.UI.Xaml.Controls.Page
         // The email is validated untrimmed but stored trimmed.
         SettingsStore.AnalyticsUserEmail = EmailBox.Text.Trim();
         SettingsStore.UserDisplayName = DisplayNameBox.Text.Trim();
-        SettingsStore.AcceptedTermsVersion = "1.0";
+        SettingsStore.AcceptedTermsVersion = SettingsStore.CurrentTermsVersion;
         // Navigation happens only after all three settings are written.
         Frame.Navigate(typeof(MainPage));
     }
