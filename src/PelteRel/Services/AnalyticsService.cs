@@ -137,8 +137,7 @@ internal sealed class AnalyticsService
 
     private async Task PollNowAsync()
     {
-        var bleManager = BluetoothManager.Instance;
-        var serial = bleManager.ConnectedChair?.SerialNumber;
+        var serial = BluetoothManager.Instance.ConnectedChair?.SerialNumber;
         // Without a connected chair serial nothing is fetched and IsLoading is left untouched.
         if (string.IsNullOrEmpty(serial)) return;
 
@@ -164,8 +163,8 @@ internal sealed class AnalyticsService
             {
                 var yesterday = DateOnly.FromDateTime(DateTime.Today.AddDays(-1));
                 // The end date is exclusive, so this covers yesterday only.
-                var y = await _repository.GetAggregatedUsageAsync(serial, yesterday, yesterday.AddDays(1));
-                PreviousDayTotalMoves = y?.TotalMoves;
+                var yesterdayUsage = await _repository.GetAggregatedUsageAsync(serial, yesterday, yesterday.AddDays(1));
+                PreviousDayTotalMoves = yesterdayUsage?.TotalMoves;
             }
             else PreviousDayTotalMoves = null;
         }

@@ -40,7 +40,7 @@ namespace PelteRel.Views
         {
             if (_suppressRangeChange) return;
             // IndexOf returns -1 when nothing is selected, and the clamp turns that into index 0.
-            var index = Math.Clamp(sender.Items.IndexOf(sender.SelectedItem), 0, 3);
+            var index = Math.Clamp(sender.Items.IndexOf(sender.SelectedItem), 0, (int)AnalyticsTimeRange.Year);
             await AnalyticsService.Instance.SetRangeAsync((AnalyticsTimeRange)index);
         }
 
@@ -64,7 +64,7 @@ namespace PelteRel.Views
             var data = svc.CurrentData;
             if (data is null)
             {
-                TotalMovesText.Text = svc.IsLoading ? "—" : "—";
+                TotalMovesText.Text = "—";
                 VsYesterdayText.Visibility = Visibility.Collapsed;
                 ResetPostureBars();
                 return;
@@ -108,8 +108,7 @@ namespace PelteRel.Views
                 return;
             }
 
-            var prev = svc.PreviousDayTotalMoves;
-            if (prev is not int previous)
+            if (svc.PreviousDayTotalMoves is not int previous)
             {
                 VsYesterdayText.Visibility = Visibility.Collapsed;
                 return;
@@ -125,7 +124,7 @@ namespace PelteRel.Views
             }
 
             // For example, 40 moves yesterday and 50 now give (50 - 40) / 40 * 100 = +25%.
-            var delta = (double)(svc.LiveTotalMoves - previous) / (double)previous * 100.0;
+            var delta = (double)(svc.LiveTotalMoves - previous) / previous * 100.0;
             var rounded = Math.Round(delta);
             // Negative values already carry their own minus sign.
             var sign = delta >= 0 ? "+" : "";
