@@ -122,10 +122,10 @@ public partial class App : Application
             g.DrawString(text, font, brush, x, y);
         }
 
-        var hBitmap = bmp.GetHicon();
-        var original = System.Drawing.Icon.FromHandle(hBitmap);
+        var iconHandle = bmp.GetHicon();
+        var original = System.Drawing.Icon.FromHandle(iconHandle);
         var clone = (System.Drawing.Icon)original.Clone();
-        DestroyIcon(hBitmap);
+        DestroyIcon(iconHandle);
         return clone;
     }
 
