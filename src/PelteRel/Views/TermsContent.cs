@@ -8,8 +8,8 @@ internal static class TermsContent
 {
     public const string Title = "ZENDAREN SOFTWARE TERMS OF SERVICE";
     /// <summary>
-    /// The subtitle is display text only. TermsView records its own acceptance version string
-    /// separately, so changing this line does not change what gets stored on accept.
+    /// The subtitle is display text only. TermsView records SettingsStore.CurrentTermsVersion on
+    /// accept, so changing this line does not change what gets stored.
     /// </summary>
     public const string Subtitle = "Version 1.0.0 — April 2026";
 
